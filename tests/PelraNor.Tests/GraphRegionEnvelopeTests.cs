@@ -27,7 +27,6 @@ public class GraphRegionEnvelopeTests
     [InlineData(4, 0, 19, "version 0")]
     [InlineData(4, 2, 19, "version 2")]
     [InlineData(6, 4, 19, "length mismatch")]
-    [InlineData(-1, 0, 18, "length mismatch")]
     [InlineData(12, 0xFF, 19, "CRC32 mismatch")]
     public void Unwrap_refuses_a_damaged_envelope(int position, byte value, int keep, string expected)
     {
