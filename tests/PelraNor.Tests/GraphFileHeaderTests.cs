@@ -1,4 +1,3 @@
-using System.Buffers.Binary;
 using PelraNor.Format;
 
 namespace PelraNor.Tests;
