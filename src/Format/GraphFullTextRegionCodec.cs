@@ -65,6 +65,13 @@ internal static class GraphFullTextRegionCodec
 
             foreach (DocumentLength doc in lengths)
             {
+                // The decoder rejects a zero length, so it is rejected on write as well.
+                if (doc.TokenCount < 1u)
+                {
+                    return Result.Error<byte[]>(GraphErrors.Format(
+                        "Full-text document length must be ≥ 1."));
+                }
+
                 BinaryPrimitives.WriteUInt64LittleEndian(buffer, doc.VertexId);
                 stream.Write(buffer[..8]);
                 BinaryPrimitives.WriteUInt32LittleEndian(buffer, doc.TokenCount);
@@ -458,8 +465,8 @@ internal static class GraphFullTextRegionCodec
         ImmutableArray<uint> TermFrequencies = default);
 
     /// <summary>
-    /// TokenCount is the number of tokens recorded for the vertex, and the decoder requires it to
-    /// be at least 1.
+    /// TokenCount is the number of tokens recorded for the vertex, and the encoder and decoder
+    /// require it to be at least 1.
     /// </summary>
     internal readonly record struct DocumentLength(ulong VertexId, uint TokenCount);
 }

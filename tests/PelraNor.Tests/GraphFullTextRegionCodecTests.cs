@@ -59,10 +59,11 @@ public class GraphFullTextRegionCodecTests
     }
 
     [Fact]
-    public void Encode_refuses_frequencies_not_parallel_to_ids_and_a_zero_frequency()
+    public void Encode_refuses_frequencies_not_parallel_to_ids_and_a_zero_frequency_or_length()
     {
         Assert.Contains("must match vertex-id count", TryEncode([Index(new TokenPosting("cat", [5, 7], [1]))]).Fails());
         Assert.Contains("term frequency must be", TryEncode([Index(new TokenPosting("cat", [5], [0]))]).Fails());
+        Assert.Contains("document length must be", TryEncode([new IndexPostings(Descriptor, [], [new DocumentLength(5, 0)])]).Fails());
     }
 
     [Theory]
