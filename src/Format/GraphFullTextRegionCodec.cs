@@ -127,7 +127,7 @@ internal static class GraphFullTextRegionCodec
 
         // The raw region body is handed to the envelope, and TryDecode unwraps it with the
         // matching envelope call.
-        return GraphRegionEnvelope.TryWrap(stream.ToArray(), 1);
+        return GraphRegionEnvelope.TryWrap(stream.ToArray(), GraphRegionEnvelope.CurrentVersion);
     }
 
     public static Result<ImmutableArray<IndexPostings>> TryDecode(ReadOnlySpan<byte> source)

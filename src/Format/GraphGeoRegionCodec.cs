@@ -99,7 +99,7 @@ internal static class GraphGeoRegionCodec
         }
 
         // The body is always written in the V2 layout; the older layout is only ever read.
-        return GraphRegionEnvelope.TryWrap(ms.ToArray(), 1);
+        return GraphRegionEnvelope.TryWrap(ms.ToArray(), GraphRegionEnvelope.CurrentVersion);
     }
 
     public static Result<ImmutableArray<IndexPostings>> TryDecode(ReadOnlySpan<byte> source)

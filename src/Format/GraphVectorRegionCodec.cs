@@ -98,7 +98,7 @@ internal static class GraphVectorRegionCodec
             }
         }
 
-        return GraphRegionEnvelope.TryWrap(stream.ToArray(), 1);
+        return GraphRegionEnvelope.TryWrap(stream.ToArray(), GraphRegionEnvelope.CurrentVersion);
     }
 
     public static Result<ImmutableArray<IndexPostings>> TryDecode(ReadOnlySpan<byte> source)
@@ -649,7 +649,7 @@ internal static class GraphVectorRegionCodec
                 for (int layer = 0; layer <= node.Level; layer++)
                 {
                     ImmutableArray<int> neighbors = node.NeighborsByLevel[layer];
-                    if (neighbors.Length > 65535)
+                    if (neighbors.Length > ushort.MaxValue)
                     {
                         return Result.Error(GraphErrors.Format("HNSW neighbor list exceeds uint16 length."));
                     }
