@@ -132,7 +132,7 @@ internal static class GraphAdjacencyCodec
                     GraphErrors.Format("Adjacency vertex label ids truncated."));
             }
 
-            var labelIds = ImmutableArray.CreateBuilder<GraphLabelId>((int)labelCount);
+            var labelIds = ImmutableArray.CreateBuilder<GraphLabelId>(labelCount);
             for (var labelIndex = 0; labelIndex < labelCount; labelIndex++)
             {
                 var labelId = BinaryPrimitives.ReadUInt32LittleEndian(source.Slice(cursor, 4));

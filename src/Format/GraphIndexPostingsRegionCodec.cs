@@ -45,7 +45,7 @@ internal static class GraphIndexPostingsRegionCodec
 		Span<byte> u32 = stackalloc byte[sizeof(uint)];
 		Span<byte> u64 = stackalloc byte[sizeof(ulong)];
 		BinaryPrimitives.WriteUInt32LittleEndian(u32, (uint)labels.Count);
-		stream.Write(u32[..sizeof(uint)]);
+		stream.Write(u32);
 		foreach (var label in labels)
 		{
 			var writeUtf8 = TryWriteUtf8(stream, label.LabelName);
@@ -55,14 +55,14 @@ internal static class GraphIndexPostingsRegionCodec
 			}
 
 			BinaryPrimitives.WriteUInt32LittleEndian(u32, (uint)label.Vertices.Length);
-			stream.Write(u32[..sizeof(uint)]);
+			stream.Write(u32);
 			foreach (var vertex in label.Vertices)
 			{
 				BinaryPrimitives.WriteUInt64LittleEndian(u64, vertex.VertexId);
-				stream.Write(u64[..sizeof(ulong)]);
+				stream.Write(u64);
 				var body = vertex.PropertyRowBody;
 				BinaryPrimitives.WriteUInt32LittleEndian(u32, (uint)body.Length);
-				stream.Write(u32[..sizeof(uint)]);
+				stream.Write(u32);
 				stream.Write(body);
 			}
 		}

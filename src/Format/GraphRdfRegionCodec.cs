@@ -33,7 +33,7 @@ internal static class GraphRdfRegionCodec
 		using var stream = new MemoryStream();
 		Span<byte> u32 = stackalloc byte[sizeof(uint)];
 		BinaryPrimitives.WriteUInt32LittleEndian(u32, (uint)quads.Count);
-		stream.Write(u32[..sizeof(uint)]);
+		stream.Write(u32);
 		foreach (var quad in quads)
 		{
 			var payload = GraphWalPayloadCodec.TryBuildUpsertQuadPayload(quad);

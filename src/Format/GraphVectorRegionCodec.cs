@@ -230,7 +230,7 @@ internal static class GraphVectorRegionCodec
         offset += 4;
         uint embeddingCount = BinaryPrimitives.ReadUInt32LittleEndian(source.Slice(offset, 4));
         offset += 4;
-        long embeddingBytes = embeddingCount * (long)(8 + (4L * dimensions));
+        long embeddingBytes = embeddingCount * (8 + (4L * dimensions));
         if (embeddingBytes < 0 || offset + embeddingBytes > source.Length)
         {
             return Result.Error<IndexPostings>(GraphErrors.Format("Vector region postings truncated."));
