@@ -3,7 +3,6 @@ using System.Buffers.Binary;
 using System.Runtime.InteropServices;
 using System.Text;
 using Robotico.Result;
-using Robotico.Result.Errors;
 
 namespace PelraNor.Format;
 

@@ -3,7 +3,6 @@ using System.Collections.Immutable;
 using PelraNor.Geo;
 using LorrovexWire;
 using Robotico.Result;
-using Robotico.Result.Errors;
 
 namespace PelraNor.Format;
 

@@ -23,7 +23,7 @@ namespace PelraNor.Format;
 ///     uint32 LE  rowBodyByteLength
 ///     bytes      propertyRowBody
 /// </code>
-/// Empty <paramref name="labels"/> encodes as a zero-length region.
+/// An empty label list encodes as a zero-length region.
 /// </summary>
 internal static class GraphIndexPostingsRegionCodec
 {

@@ -15,7 +15,7 @@ namespace PelraNor.Format;
 /// uint32 LE  quadCount
 /// [ per quad ]  one WAL upsert-quad record
 /// </code>
-/// Empty <paramref name="quads"/> encodes as a zero-length region. Decoding reconstructs the same
+/// An empty quad list encodes as a zero-length region. Decoding reconstructs the same
 /// quads.
 /// </summary>
 internal static class GraphRdfRegionCodec

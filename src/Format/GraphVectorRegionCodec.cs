@@ -6,7 +6,6 @@ using Robotico.Result;
 using Robotico.Result.Errors;
 
 using PelraNor.Vector;
-using LorrovexWire;
 namespace PelraNor.Format;
 
 internal static class GraphVectorRegionCodec

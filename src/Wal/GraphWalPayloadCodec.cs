@@ -1,8 +1,6 @@
 using System.Buffers.Binary;
 using System.Text;
-using PelraNor.Model;
 using PelraNor.Rdf;
-using LorrovexWire;
 using Robotico.Result;
 using Robotico.Result.Errors;
 
