@@ -140,10 +140,10 @@ internal static class GraphFullTextRegionCodec
 
         // The envelope is removed, or legacy data without one is accepted, before the magic is
         // inspected.
-        Result<ReadOnlyMemory<byte>> tier = GraphRegionEnvelope.TryUnwrapOrLegacy(source);
-        if (!tier.IsSuccess(out ReadOnlyMemory<byte> memory, out var tierError))
+        Result<ReadOnlyMemory<byte>> unwrap = GraphRegionEnvelope.TryUnwrapOrLegacy(source);
+        if (!unwrap.IsSuccess(out ReadOnlyMemory<byte> memory, out var unwrapError))
         {
-            return Result.Error<ImmutableArray<IndexPostings>>(tierError);
+            return Result.Error<ImmutableArray<IndexPostings>>(unwrapError);
         }
 
         return TryDecodeInner(memory.Span);
